@@ -170,7 +170,7 @@ namespace DbfToFileSql
                     switch (field.fieldType)
                     {
                         case 'N':
-                            if (n.IndexOf(".") > -1)
+                            if (n.IndexOf(".") > -1 || field.count > 0)
                                 dColumn = new DataColumn(colName, System.Type.GetType("System.Decimal"));
                             else
                                 dColumn = new DataColumn(colName, System.Type.GetType("System.Int32"));
@@ -276,7 +276,7 @@ namespace DbfToFileSql
                                 break;
 
                             case 'L': // Logical data
-                                if ('Y' == sr.ReadByte())
+                                if ("YT".IndexOf((char)sr.ReadByte()) > -1)
                                     dr[cntCol] = true;
                                     else
                                     dr[cntCol] = false;
@@ -388,7 +388,7 @@ namespace DbfToFileSql
                     countDigits += 1;
                 else if (c == '.')
                     countSeparator += 1;
-                else if (c==' ')
+                else if (c==' ' || (c=='-' && countDigits == 0))
                     countSpace += 1;
                 else
                     return false;
@@ -421,7 +421,7 @@ namespace DbfToFileSql
             string memo = "";
 
             string fptf = Path.ChangeExtension(dbfFile, "fpt");
-            if (!File.Exists(fptf))
+            if (!File.Exists(fptf) || startblock == 0) // блок 0 - заголовок fpt, пустое поле memo
                 return memo;
 
 

@@ -105,7 +105,8 @@ namespace DbfToFileSql
                     strB.Append("(");
                     for (int i = 0; i < dbStruct.Count; i++)
                     {
-                        string printableStr = "";
+                        string printableStr = "NULL";
+                        if (dataRow[dbStruct[i].Name] != DBNull.Value)
                         switch (dbStruct[i].Type)
                         {
                             case "C":

@@ -13,7 +13,7 @@ namespace DbfToFileSql
             string tableName = args != null && args.Count() > 2 && !string.IsNullOrEmpty(args[2]) ? args[2] : "";
             string bCreateTable = args != null && args.Count() > 3 && !string.IsNullOrEmpty(args[3]) ? args[3] : "";
             Postgresql.FileNameForMsg = args != null && args.Count() > 4 && !string.IsNullOrEmpty(args[4]) ? args[4].ToLower() : "";
-            string pgUser = args != null && args.Count() > 5 && !string.IsNullOrEmpty(args[5]) ? args[5] : "";
+            string pgUser = args != null && args.Count() > 5 && !string.IsNullOrEmpty(args[5]) ? args[5] : "postgresql";
 
             bool bOk = false;
 
