@@ -103,7 +103,7 @@ namespace DbfToFileSql
                 }
             }
             catch (Exception)
-            { }
+            { fields = null; }
             finally
             {
                 if (dbfReader != null)
@@ -148,6 +148,8 @@ namespace DbfToFileSql
 
                 foreach (Object field in fields)
                 {
+                    if (((FieldDescriptor)field).fieldType == '0') // у _NullFlags нет колонки
+                        continue;
                     dbStruct.Add(new FieldDbfTuns
                     {
                         Name = ((FieldDescriptor)field).fieldName,
@@ -170,7 +172,7 @@ namespace DbfToFileSql
                     switch (field.fieldType)
                     {
                         case 'N':
-                            if (n.IndexOf(".") > -1 || field.count > 0)
+                            if (n.IndexOf(".") > -1 || field.count > 0 || field.fieldLen > 9)
                                 dColumn = new DataColumn(colName, System.Type.GetType("System.Decimal"));
                             else
                                 dColumn = new DataColumn(colName, System.Type.GetType("System.Int32"));
@@ -206,14 +208,12 @@ namespace DbfToFileSql
                             dColumn = null;
                             break;
                         case 'E':
-                            break;
                         case 'G':
-                            break;
                         case 'H':
-                            break;
                         case 'J':
-                            break;
                         case 'K':
+                        default:
+                            dColumn = new DataColumn(colName, System.Type.GetType("System.String"));
                             break;
                     }
                     if (dColumn != null)
@@ -272,11 +272,12 @@ namespace DbfToFileSql
                             case 'T': // DateTime
                                 Int64 lDate = sr.ReadInt32();
                                 Int64 lTime = sr.ReadInt32() * (Int64)10000;
-                                dr[cntCol] = ParseDbf.JulianToDateTime(lDate).AddTicks(lTime);
+                                if (lDate != 0)
+                                    dr[cntCol] = ParseDbf.JulianToDateTime(lDate).AddTicks(lTime);
                                 break;
 
                             case 'L': // Logical data
-                                if ("YT".IndexOf((char)sr.ReadByte()) > -1)
+                                if ("YyTt".IndexOf((char)sr.ReadByte()) > -1)
                                     dr[cntCol] = true;
                                     else
                                     dr[cntCol] = false;
@@ -287,7 +288,7 @@ namespace DbfToFileSql
                                 if (ParseDbf.IsNumber(sf))
                                     dr[cntCol] = ParseDbf.GetDoubleFromString(sf);
                                 else
-                                    dr[cntCol] = ParseDbf.GetDoubleFromString(sf);
+                                    dr[cntCol] = 0;
                                 break;
 
                             case 'N': // Числовой тип
@@ -298,6 +299,7 @@ namespace DbfToFileSql
                                     dr[cntCol] = 0;
                                 break;
                             default:
+                                sr.ReadBytes(field.fieldLen);
                                 break;
                         }
                         cntCol++;
@@ -342,6 +344,8 @@ namespace DbfToFileSql
                                 cntImport += dt.Rows.Count;
                                 Postgresql.MsgToFileOrConsoleWriteLine($"{ipart}. Обработано - {cntImport} зап", false);
                             }
+                            else
+                                bErr = true;
                     }
                 }
 
@@ -427,7 +431,7 @@ namespace DbfToFileSql
 
             try
             {
-                using (FileStream fs = new FileStream(fptf, FileMode.Open))
+                using (FileStream fs = File.OpenRead(fptf))
                 {
                     fs.Position = 6;
                     int blocksize = fs.ReadByte() * 256 + fs.ReadByte(); //определение своеобразного kоэффицента DBF файла

@@ -23,7 +23,7 @@ namespace DbfToFileSql
                     sType = "text";
                     break;
                 case "N":
-                    if (field.Dec > 0)
+                    if (field.Dec > 0 || field.Size > 9)
                         sType = "numeric";
                     else
                     {
@@ -35,6 +35,15 @@ namespace DbfToFileSql
                     break;
                 case "D":
                     sType = "date";
+                    break;
+                case "I":
+                    sType = "integer";
+                    break;
+                case "T":
+                    sType = "timestamp";
+                    break;
+                case "F":
+                    sType = "double precision";
                     break;
 
                 default:
@@ -48,7 +57,7 @@ namespace DbfToFileSql
         {
             string sType = GetFieldType(field);
 
-            if ("DML".Contains(field.Type) || (field.Type == "N" && field.Dec == 0)) return sType;
+            if ("DMLITF".Contains(field.Type) || (field.Type == "N" && field.Dec == 0)) return sType;
 
             sType += " (" + field.Size.ToString()
                 + ((field.Type == "N" && field.Dec > 0) ? "," + field.Dec.ToString() : "") + ")";
@@ -112,6 +121,7 @@ namespace DbfToFileSql
                             case "C":
                             case "M":
                             case "D":
+                            case "T":
                                 printableStr = string.Format("{0}", dataRow[dbStruct[i].Name].ToString().Trim());
                                 printableStr = printableStr.Replace("'", "''");
                                 printableStr = $"'{printableStr}'";

@@ -21,7 +21,7 @@ namespace DbfToFileSql
             {
                 fileDbf = Postgresql.MsgToFileOrConsoleWrite("Введите полный путь к dbf файлу: ");
             }
-            if (!File.Exists(fileDbf) || new FileInfo(fileDbf).Extension != ".dbf")
+            if (!File.Exists(fileDbf) || new FileInfo(fileDbf).Extension.ToLower() != ".dbf")
             {
                 Postgresql.MsgToFileOrConsoleWriteLine($"Файл {fileDbf} или не существует или не имеет расширение Dbf");
                 return;
@@ -31,12 +31,12 @@ namespace DbfToFileSql
             {
                 fileSql = Postgresql.MsgToFileOrConsoleWrite("Введите полный путь к sql файлу: ");
             }
-            if (!Directory.Exists(new FileInfo(fileSql).DirectoryName))
+            if (fileSql != "" && !Directory.Exists(new FileInfo(fileSql).DirectoryName))
             {
                 Postgresql.MsgToFileOrConsoleWriteLine($"Директория {new FileInfo(fileSql).DirectoryName} не существует");
                 return;
             }
-            if (new FileInfo(fileSql).Extension != ".sql")
+            if (fileSql == "" || new FileInfo(fileSql).Extension.ToLower() != ".sql")
             {
                 Postgresql.MsgToFileOrConsoleWriteLine($"Файл {fileSql} не имеет расширение sql");
                 return;

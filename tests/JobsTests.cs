@@ -13,6 +13,7 @@ namespace DbfToFileSql.Tests
     public class JobsTests : IDisposable
     {
         static readonly Encoding Win = Encoding.GetEncoding(1251);
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         readonly string dir = Path.Combine(Path.GetTempPath(), "dbftofilesql" + Guid.NewGuid().ToString("N"));
 
         public JobsTests()
@@ -31,7 +32,7 @@ namespace DbfToFileSql.Tests
 
         // Пишет таблицу dbf и, для полей M, fpt рядом с ней.
         // fields: { имя, тип, длина, дес }; строка: первое значение "*" - запись удалена, " " - нет;
-        // пустое поле M пишется как блок 0
+        // пустое поле M пишется как блок 0; двоичные поля (I, T) - строкой из Bytes
         string WriteDbf(string name, string[][] fields, IEnumerable<string[]> rows)
         {
             string file = PathTo(name + ".dbf");
@@ -60,7 +61,7 @@ namespace DbfToFileSql.Tests
                     else if (fields[f][1] == "C")
                         value = Win.GetBytes(row[f + 1].PadRight(len));
                     else
-                        value = Encoding.ASCII.GetBytes(row[f + 1].PadLeft(len));
+                        value = Latin1.GetBytes(row[f + 1].PadLeft(len));
                     records.Write(value, 0, len);
                 }
             }
@@ -92,6 +93,8 @@ namespace DbfToFileSql.Tests
             return file;
         }
 
+        static string Bytes(params int[] values) => Latin1.GetString(values.SelectMany(BitConverter.GetBytes).ToArray());
+
         static readonly string[][] PeopleFields =
         {
             new[] { "NAME", "C", "10", "0" },
@@ -118,7 +121,8 @@ namespace DbfToFileSql.Tests
         {
             string dbf = WritePeople(), sql = PathTo("people.sql"), log = PathTo("log.txt");
 
-            Main(dbf, sql, "people", "y", log, "owner1");
+            using (File.OpenRead(Path.ChangeExtension(dbf, "fpt"))) // fpt открыт другой программой
+                Main(dbf, sql, "people", "y", log, "owner1");
 
             string script = File.ReadAllText(sql);
             Assert.StartsWith("CREATE SEQUENCE public.people_rec_id_seq \n", script);
@@ -135,12 +139,38 @@ namespace DbfToFileSql.Tests
             Assert.DoesNotContain("Deleted", script);
             string[] messages = File.ReadAllLines(log, Encoding.Default);
             Assert.Equal(new[] { "1. Обработано - 3 зап", $"Создание файла {sql} закончилось успешно!" }, messages);
+
+            // N шире 9 знаков, F, I, T, неизвестный тип G перед L, _NullFlags
+            dbf = WriteDbf("types", new[]
+            {
+                new[] { "ACC", "N", "12", "0" }, new[] { "RATE", "F", "10", "2" }, new[] { "QTY", "I", "4", "0" },
+                new[] { "STAMP", "T", "8", "0" }, new[] { "PIC", "G", "4", "0" }, new[] { "OK", "L", "1", "0" },
+                new[] { "_NullFlags", "0", "1", "0" },
+            }, new[]
+            {
+                new[] { " ", "12345678901", "", Bytes(7), Bytes(2460371, 47523000), "", "t", "" },
+                new[] { " ", "-5", "2.50", Bytes(-1), Bytes(0, 0), "", "F", "" },
+            });
+            sql = PathTo("types.sql");
+            Main(dbf, sql, "types", "Y", log, "owner1");
+            script = File.ReadAllText(sql);
+            Assert.Contains("\"acc\" numeric,\n\"rate\" double precision,\n\"qty\" integer,\n\"stamp\" timestamp,\n", script);
+            Assert.DoesNotContain("nullflags", script);
+            Assert.Contains("INSERT INTO public.types (\"acc\",\"rate\",\"qty\",\"stamp\",\"pic\",\"ok\") VALUES\n"
+                + $"(12345678901,0,7,'{new DateTime(2024, 3, 1, 13, 12, 3)}',NULL,'t'),\n(-5,2.5,-1,NULL,NULL,'f');", script);
+
+            // скрипт не записан - сообщение об ошибке, а не об успехе
+            sql = PathTo("dir.sql");
+            Directory.CreateDirectory(sql);
+            Main(dbf, sql, "types", "Y", log, "owner1");
+            Assert.Equal($"Создание файла {sql} закончилось c ошибками!", File.ReadAllLines(log, Encoding.Default).Last());
         }
 
         [Fact]
         public void ConvertWithoutCreateTableAppends()
         {
-            string dbf = WritePeople(), sql = PathTo("people.sql");
+            string dbf = PathTo("people.DBF"), sql = PathTo("people.sql");
+            File.Move(WritePeople(), dbf); // расширение в верхнем регистре
             File.WriteAllText(sql, "-- before\n");
 
             Main(dbf, sql, "people", "N", PathTo("log.txt"), "owner1");
