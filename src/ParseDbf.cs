@@ -32,10 +32,9 @@ namespace DbfToFileSql
         public static String ConvertString(byte[] value, Encoding src, Encoding trg)
         {
             Decoder dec = src.GetDecoder();
-            byte[] ba = value;
-            int len = dec.GetCharCount(ba, 0, ba.Length);
+            int len = dec.GetCharCount(value, 0, value.Length);
             char[] ca = new char[len];
-            dec.GetChars(ba, 0, ba.Length, ca, 0);
+            dec.GetChars(value, 0, value.Length, ca, 0);
             return new string(ca);
         }
 
@@ -154,8 +153,8 @@ namespace DbfToFileSql
                     {
                         Name = ((FieldDescriptor)field).fieldName,
                         Type = ((FieldDescriptor)field).fieldType.ToString(),
-                        Size = Convert.ToInt32(((FieldDescriptor)field).fieldLen.ToString()),
-                        Dec = Convert.ToInt32(((FieldDescriptor)field).count.ToString())
+                        Size = ((FieldDescriptor)field).fieldLen,
+                        Dec = ((FieldDescriptor)field).count
                     });
                 }
 
@@ -166,7 +165,7 @@ namespace DbfToFileSql
 
                 foreach (ParseDbf.FieldDescriptor field in fields)
                 {
-                    string n = System.Text.Encoding.ASCII.GetString(sr.ReadBytes((int)field.fieldLen));
+                    string n = System.Text.Encoding.ASCII.GetString(sr.ReadBytes(field.fieldLen));
                     string colName = field.fieldName;
 
                     switch (field.fieldType)
@@ -239,7 +238,7 @@ namespace DbfToFileSql
                             case 'I': // Integer 4 bytes
                                 try
                                 {
-                                    dr[cntCol] = BitConverter.ToInt32(sr.ReadBytes((int)field.fieldLen), 0);
+                                    dr[cntCol] = BitConverter.ToInt32(sr.ReadBytes(field.fieldLen), 0);
                                 }
                                 catch (Exception)
                                 {
@@ -271,7 +270,7 @@ namespace DbfToFileSql
 
                             case 'T': // DateTime
                                 Int64 lDate = sr.ReadInt32();
-                                Int64 lTime = sr.ReadInt32() * (Int64)10000;
+                                Int64 lTime = sr.ReadInt32() * TimeSpan.TicksPerMillisecond;
                                 if (lDate != 0)
                                     dr[cntCol] = ParseDbf.JulianToDateTime(lDate).AddTicks(lTime);
                                 break;
@@ -284,7 +283,7 @@ namespace DbfToFileSql
                                 break;
 
                             case 'F': // Float
-                                string sf = Encoding.ASCII.GetString(sr.ReadBytes((int)field.fieldLen));
+                                string sf = Encoding.ASCII.GetString(sr.ReadBytes(field.fieldLen));
                                 if (ParseDbf.IsNumber(sf))
                                     dr[cntCol] = ParseDbf.GetDoubleFromString(sf);
                                 else
@@ -292,7 +291,7 @@ namespace DbfToFileSql
                                 break;
 
                             case 'N': // Числовой тип
-                                string sn = Encoding.ASCII.GetString(sr.ReadBytes((int)field.fieldLen));
+                                string sn = Encoding.ASCII.GetString(sr.ReadBytes(field.fieldLen));
                                 if (ParseDbf.IsNumber(sn))
                                     dr[cntCol] = ParseDbf.GetDoubleFromString(sn);
                                 else

@@ -122,17 +122,17 @@ namespace DbfToFileSql
                             case "M":
                             case "D":
                             case "T":
-                                printableStr = string.Format("{0}", dataRow[dbStruct[i].Name].ToString().Trim());
+                                printableStr = dataRow[dbStruct[i].Name].ToString().Trim();
                                 printableStr = printableStr.Replace("'", "''");
                                 printableStr = $"'{printableStr}'";
                                 break;
 
                             case "L":
-                                printableStr = ((bool)(dataRow[dbStruct[i].Name])) == true ? "'t'" : "'f'";
+                                printableStr = (bool)dataRow[dbStruct[i].Name] ? "'t'" : "'f'";
                                 break;
 
                             default:
-                                printableStr = string.Format("{0}", dataRow[dbStruct[i].Name].ToString().Trim().Replace(",", "."));
+                                printableStr = dataRow[dbStruct[i].Name].ToString().Trim().Replace(",", ".");
                                 break;
                         }
                         strB.Append(printableStr);

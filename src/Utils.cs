@@ -52,8 +52,8 @@ namespace DbfToFileSql
                 {
                     Name = ((ParseDbf.FieldDescriptor)field).fieldName,
                     Type = ((ParseDbf.FieldDescriptor)field).fieldType.ToString(),
-                    Size = Convert.ToInt32(((ParseDbf.FieldDescriptor)field).fieldLen.ToString()),
-                    Dec = Convert.ToInt32(((ParseDbf.FieldDescriptor)field).count.ToString())
+                    Size = ((ParseDbf.FieldDescriptor)field).fieldLen,
+                    Dec = ((ParseDbf.FieldDescriptor)field).count
                 });
             }
             return resFields;
